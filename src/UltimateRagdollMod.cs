@@ -12,6 +12,8 @@ using BoneLib.Notifications;
 using HarmonyLib;
 using System;
 
+[assembly: MelonInfo(typeof(UltimateRagdoll.UltimateRagdollMod), "UltimateRagdoll", UltimateRagdoll.UltimateRagdollMod.Version, "draterex")]
+
 namespace UltimateRagdoll
 {
     public class UltimateRagdollMod : MelonMod
