@@ -220,16 +220,22 @@ public sealed class ExampleHost : IDisposable
         else if (nob != null) UnityEngine.Object.Destroy(nob);
     }
 
-    // PATH is page names and the element's name joined by '/'; a last word +N or -N steps a float N increments.
+    // PATH is page names and the element's name joined by '/' (a name may hold a '/' itself);
+    // a last word +N or -N steps a float N increments.
     private static void UseMenu(string[] w)
     {
         int steps = 1, end = w.Length;
         if (w.Length > 2 && (w[^1][0] == '+' || w[^1][0] == '-') && int.TryParse(w[^1], out steps)) end--;
         else steps = 1;
         Element element = Page.Root;
-        foreach (string name in string.Join(" ", w, 1, end - 1).Split('/'))
-            element = (element as Page)?.Elements.FirstOrDefault(e => e.ElementName == name);
-        if (element == null) Console.WriteLine("no such menu element");
+        string name = null;
+        foreach (string part in string.Join(" ", w, 1, end - 1).Split('/'))
+        {
+            name = name == null ? part : name + "/" + part;
+            Element found = (element as Page)?.Elements.FirstOrDefault(e => e.ElementName == name);
+            if (found != null) { element = found; name = null; }
+        }
+        if (name != null) Console.WriteLine("no such menu element");
         else element.Use(steps);
     }
 
