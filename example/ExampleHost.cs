@@ -104,7 +104,7 @@ public sealed class ExampleHost : IDisposable
         if (spring > 0f)
         {
             var joint = t.gameObject.AddComponent<ConfigurableJoint>();
-            var drive = new JointDrive { positionSpring = spring, positionDamper = spring / 20f, maximumForce = float.MaxValue };
+            var drive = new JointDrive { positionSpring = spring, positionDamper = spring / 20f };
             joint.angularXDrive = joint.angularYZDrive = joint.slerpDrive = drive;
         }
         return t;

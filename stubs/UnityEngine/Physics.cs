@@ -103,7 +103,6 @@ namespace UnityEngine
     {
         public float positionSpring { get; set; }
         public float positionDamper { get; set; }
-        public float maximumForce { get; set; }
     }
 
     public class ConfigurableJoint : Component
