@@ -225,8 +225,7 @@ public sealed class ExampleHost : IDisposable
     private static void UseMenu(string[] w)
     {
         int steps = 1, end = w.Length;
-        if (w.Length > 2 && (w[^1][0] == '+' || w[^1][0] == '-') && int.TryParse(w[^1], out steps)) end--;
-        else steps = 1;
+        if (w.Length > 2 && (w[^1][0] == '+' || w[^1][0] == '-') && int.TryParse(w[^1], out int n)) { steps = n; end--; }
         Element element = Page.Root;
         string name = null;
         foreach (string part in string.Join(" ", w, 1, end - 1).Split('/'))

@@ -1,5 +1,7 @@
 using System.IO;
+using System.Linq;
 using BoneLib;
+using BoneLib.BoneMenu;
 using UltimateRagdoll;
 using UnityEngine;
 using Xunit;
@@ -181,7 +183,8 @@ public class JobTests : HostTest
         Assert.Contains("RagdollCooldown = 1.2", File.ReadAllText(SettingsFile));
         Run($"{Menu}/RESET ALL TO DEFAULT");
         Assert.Contains("RagdollCooldown = 1.5", File.ReadAllText(SettingsFile));
-        var cooldown = (BoneLib.BoneMenu.FloatElement)((BoneLib.BoneMenu.Page)((BoneLib.BoneMenu.Page)BoneLib.BoneMenu.Page.Root.Elements[0]).Elements[3]).Elements[0];
+        var page = (Page)((Page)Page.Root.Elements[0]).Elements.First(e => e.ElementName == "2. Cooldowns & StandUp");
+        var cooldown = (FloatElement)page.Elements.First(e => e.ElementName == "StandUp Cooldown (Sec)");
         Assert.Equal(1.5f, cooldown.Value);
         Run($"{Menu}/Mod Enabled");
         Assert.Contains("Enabled = false", File.ReadAllText(SettingsFile));
