@@ -47,8 +47,8 @@ namespace MelonLoader
         // The name of the loaded mod, which the static calls print with.
         internal static string s_name = "MelonLoader";
 
-        public static void Msg(string text) => Console.WriteLine($"[{s_name}] {text}");
-        public static void Warning(string text) => Console.WriteLine($"[{s_name}] [Warning] {text}");
+        public static void Msg(string text) => new Instance(s_name).Msg(text);
+        public static void Warning(string text) => new Instance(s_name).Warning(text);
 
         public class Instance
         {
