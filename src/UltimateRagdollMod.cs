@@ -1010,8 +1010,14 @@ namespace UltimateRagdoll
             // The restore ramp runs even while seated so a stand-up inside a seat still finishes
             // restoring drives.
             UpdateRestoreRamp();
-            // While mounted/seated, do NOTHING — no ragdoll, no arm mod, no grip break.
-            if (rig.activeSeat != null) return;
+            // While mounted/seated, do NOTHING — no ragdoll, no arm mod, no grip break — but keep
+            // the velocity history fresh so leaving the seat is not read as a crash.
+            if (rig.activeSeat != null)
+            {
+                Vector3 seatVel = phys.wholeBodyVelocity;
+                if (IsFiniteVec(seatVel)) { _prevVelocity = _lastVelocity; _lastVelocity = seatVel; }
+                return;
+            }
             bool isRagdolled = IsRagdolled(phys);
             IsPlayerRagdolled = isRagdolled;
             HandleRagdollFix(rig, phys, isRagdolled);
@@ -1070,10 +1076,10 @@ namespace UltimateRagdoll
                     }
                 }
             }
-            else if (Time.time >= _nextRagdollTime && !_isDead)
+            else if (!_isDead)
             {
-                HandleAutoRagdoll(rig, phys);
-                // Keep velocity history fresh even when not ragdolled (avoids crashy accel on first ragdoll frame)
+                if (Time.time >= _nextRagdollTime) HandleAutoRagdoll(rig, phys);
+                // Keep velocity history fresh even when not ragdolled or cooling down (avoids crashy accel on first ragdoll frame)
                 _prevVelocity = _lastVelocity;
                 Vector3 v = phys.wholeBodyVelocity;
                 if (IsFiniteVec(v)) _lastVelocity = v;

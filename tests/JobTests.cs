@@ -41,10 +41,12 @@ public class JobTests : HostTest
     [Fact]
     public void FastExitLeavesTheSeatAndRagdolls()
     {
+        Run($"{Menu}/3. Damage & Health/Impact Damage (Fling-style)/Impact Damage Enabled");
         PastGrace();
-        Run("seat", "key LeftControl", "frames 1");
+        Run("seat", "velocity 10 0 0", "frames 5", "key LeftControl", "frames 2");
         Assert.Equal("False", Status()["seated"]);
         Assert.True(Ragdolled);
+        Assert.Equal("100/100", Status()["health"]);
     }
 
     [Fact]

@@ -72,6 +72,7 @@ public class RuleTests : HostTest
     [InlineData(false, "grab left NimbusGun", "move 0 20 0", "velocity 0 -10 0", "frames 3")]
     [InlineData(false, "level Arena", "move 0 20 0", "velocity 0 -10 0", "frames 3")]
     [InlineData(false, "damage 200", "heal", "frames 300", "move 0 20 0", "velocity 0 -10 0", "frames 3")]
+    [InlineData(false, "key LeftControl", "frames 100", "key LeftControl", "frames 10", "velocity 7 0 0", "frames 60")]
     public void AutoRagdollTriggersAndGuards(bool ragdolls, params string[] commands)
     {
         PastGrace();
