@@ -369,9 +369,9 @@ namespace UltimateRagdoll
             _uiEnabled = root.CreateBool("Mod Enabled", Color.green, PrefEnabled.Value, v => { PrefEnabled.Value = v; _cat.SaveToFile(false); });
 
             var gen = root.CreatePage("1. General Controls", Color.white);
-            _uiMode = gen.CreateEnum("Ragdoll Mode", Color.white, PrefMode.Value, v => { PrefMode.Value = (RagdollMode)(object)v; _cat.SaveToFile(false); ApplyFloppyArms(); });
-            _uiInputMode = gen.CreateEnum("Button Mode", Color.white, PrefInputMode.Value, v => { PrefInputMode.Value = (InputMode)(object)v; _cat.SaveToFile(false); });
-            _uiSide = gen.CreateEnum("Controller Side", Color.white, PrefSide.Value, v => { PrefSide.Value = (ControllerSide)(object)v; _cat.SaveToFile(false); });
+            _uiMode = gen.CreateEnum("Ragdoll Mode", Color.white, PrefMode.Value, v => { PrefMode.Value = (RagdollMode)v; _cat.SaveToFile(false); ApplyFloppyArms(); });
+            _uiInputMode = gen.CreateEnum("Button Mode", Color.white, PrefInputMode.Value, v => { PrefInputMode.Value = (InputMode)v; _cat.SaveToFile(false); });
+            _uiSide = gen.CreateEnum("Controller Side", Color.white, PrefSide.Value, v => { PrefSide.Value = (ControllerSide)v; _cat.SaveToFile(false); });
             _uiDropItems = gen.CreateBool("Drop Items On Ragdoll", Color.white, PrefDropItems.Value, v => { PrefDropItems.Value = v; _cat.SaveToFile(false); });
             _uiFastExit = gen.CreateBool("Fast Exit Vehicles", Color.white, PrefFastExit.Value, v => { PrefFastExit.Value = v; _cat.SaveToFile(false); });
 
