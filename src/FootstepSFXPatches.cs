@@ -4,8 +4,6 @@ using BoneLib;
 using Il2CppSLZ.Marrow;
 using Il2CppSLZ.Marrow.Audio;
 using HarmonyLib;
-using Il2CppInterop.Runtime;
-using Il2CppInterop.Runtime.Injection;
 
 namespace UltimateRagdoll
 {

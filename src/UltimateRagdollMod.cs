@@ -1,4 +1,3 @@
-using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Il2CppSLZ.Marrow;
 using Il2CppSLZ.Marrow.AI;

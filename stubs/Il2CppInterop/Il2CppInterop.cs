@@ -26,7 +26,3 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();
     }
 }
-
-// The mod names these namespaces in its using lines; nothing in them is called.
-namespace Il2CppInterop.Runtime { internal static class Il2CppType { } }
-namespace Il2CppInterop.Runtime.Injection { internal static class ClassInjector { } }
