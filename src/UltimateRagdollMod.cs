@@ -410,10 +410,10 @@ namespace UltimateRagdoll
             _uiWallPushEnabled = pW.CreateBool("Wall Crash Enabled", Color.gray, PrefWallPushEnabled.Value, v => { PrefWallPushEnabled.Value = v; _cat.SaveToFile(false); });
             _uiWallPushVelocity = pW.CreateFloat("Wall Crash Velocity", Color.gray, PrefWallPushVelocity.Value, 0.5f, 1f, 20f, v => { PrefWallPushVelocity.Value = v; _cat.SaveToFile(false); });
 
-            var drage = root.CreatePage("5. Crawl (Drag) System", Color.magenta);
-            _uiDragEnabled = drage.CreateBool("Crawl Enabled", Color.cyan, PrefDragEnabled.Value, v => { PrefDragEnabled.Value = v; _cat.SaveToFile(false); });
-            _uiDragStrength = drage.CreateFloat("Crawl Strength", Color.cyan, PrefDragStrength.Value, 0.5f, 1f, 20f, v => { PrefDragStrength.Value = v; _cat.SaveToFile(false); });
-            _uiDragMaxForce = drage.CreateFloat("Crawl Max Force", Color.yellow, PrefDragMaxForce.Value, 1f, 1f, 200f, v => { PrefDragMaxForce.Value = v; _cat.SaveToFile(false); });
+            var drag = root.CreatePage("5. Crawl (Drag) System", Color.magenta);
+            _uiDragEnabled = drag.CreateBool("Crawl Enabled", Color.cyan, PrefDragEnabled.Value, v => { PrefDragEnabled.Value = v; _cat.SaveToFile(false); });
+            _uiDragStrength = drag.CreateFloat("Crawl Strength", Color.cyan, PrefDragStrength.Value, 0.5f, 1f, 20f, v => { PrefDragStrength.Value = v; _cat.SaveToFile(false); });
+            _uiDragMaxForce = drag.CreateFloat("Crawl Max Force", Color.yellow, PrefDragMaxForce.Value, 1f, 1f, 200f, v => { PrefDragMaxForce.Value = v; _cat.SaveToFile(false); });
 
             var npc = root.CreatePage("6. NPC Ragdoll Tools", Color.yellow);
             npc.CreateFunction("Ragdoll Nearest NPC", Color.cyan, RagdollNearestNPC);
@@ -898,11 +898,10 @@ namespace UltimateRagdoll
             // during Update.
             if (IsPlayerRagdolled && PrefMode.Value == RagdollMode.ArmControl && _limpBuilt && !_restoring)
             {
-                var ph = BoneLib.Player.PhysicsRig;
-                if (ph != null && ph.m_pelvis != null)
+                var phys = BoneLib.Player.PhysicsRig;
+                if (phys != null && phys.m_pelvis != null)
                 {
-                    Vector3 pp = ph.m_pelvis.position;
-                    if (IsFinitePos(pp)) ReapplyLimp();
+                    if (IsFinitePos(phys.m_pelvis.position)) ReapplyLimp();
                 }
             }
             if (PrefRagdollViewEnabled.Value) ApplyRagdollView();
@@ -925,23 +924,23 @@ namespace UltimateRagdoll
                 OpenControllerRig controller = rig.controllerRig.TryCast<OpenControllerRig>();
                 if (controller == null) return;
 
-                Transform ph = controller.m_head.transform;
-                Transform cp = controller.transform;
-                Transform pr = phys.m_head;
-                if (ph == null || pr == null) return;
-                if (!IsFinitePos(pr.position)) return;
-                if (!IsFinitePos(ph.position)) return;
+                Transform trackedHead = controller.m_head.transform;
+                Transform controllerRoot = controller.transform;
+                Transform physHead = phys.m_head;
+                if (trackedHead == null || physHead == null) return;
+                if (!IsFinitePos(physHead.position)) return;
+                if (!IsFinitePos(trackedHead.position)) return;
 
                 // The controller rig is reset to identity before the offset is applied so the
                 // correction does not accumulate frame over frame.
-                cp.localPosition = Vector3.zero;
-                cp.localRotation = Quaternion.identity;
-                cp.rotation = Quaternion.identity;
+                controllerRoot.localPosition = Vector3.zero;
+                controllerRoot.localRotation = Quaternion.identity;
+                controllerRoot.rotation = Quaternion.identity;
                 // Rotates the rig so the tracked head's rotation lands on the physics head's
                 // rotation.
-                cp.rotation = pr.rotation * Quaternion.Inverse(ph.rotation);
+                controllerRoot.rotation = physHead.rotation * Quaternion.Inverse(trackedHead.rotation);
                 // Then shifts it so the tracked head position lands on the physics head position.
-                cp.position += pr.position - ph.position;
+                controllerRoot.position += physHead.position - trackedHead.position;
             }
             catch { }
         }
@@ -1108,8 +1107,8 @@ namespace UltimateRagdoll
             strength = Mathf.Max(strength, 0.1f); // keep a little assist so the face doesn't skyward-lock
 
             Vector3 ragPos = phys.m_head.position;
-            Vector3 bodyPos = controllerHead.position;
-            if (!IsFinitePos(ragPos) || !IsFinitePos(bodyPos)) return;
+            Vector3 trackedHeadPos = controllerHead.position;
+            if (!IsFinitePos(ragPos) || !IsFinitePos(trackedHeadPos)) return;
 
             // Angle between the tracked head and the physics head, folded into -180..180 and
             // clamped to ±75°.
@@ -1366,7 +1365,7 @@ namespace UltimateRagdoll
             Vector3 accel = rawVel - _lastVelocity;
             if (!IsFiniteVec(accel)) accel = Vector3.zero;
             float fallV = rawVel.y;
-            float speed = accel.magnitude;
+            float velocityChange = accel.magnitude;
 
             bool onGround = CheckGroundBelow(phys);
             bool isSupported = CheckSupported360(phys, out float friction);
@@ -1383,25 +1382,25 @@ namespace UltimateRagdoll
             if (PrefFallEnabled.Value && !onGround && fallV < -fallThreshold)
             {
                 ExecuteRagdoll(rig);
-                TryApplyImpactDamage(rig, speed);
+                TryApplyImpactDamage(rig, velocityChange);
                 return;
             }
 
-            Vector3 accelThisFrame = rawVel - _prevVelocity;
-            if (!IsFiniteVec(accelThisFrame)) accelThisFrame = Vector3.zero;
-            float decelDelta = accelThisFrame.magnitude;
+            Vector3 accelOverTwoSteps = rawVel - _prevVelocity;
+            if (!IsFiniteVec(accelOverTwoSteps)) accelOverTwoSteps = Vector3.zero;
+            float decelDelta = accelOverTwoSteps.magnitude;
 
-            if (speed > 0.3f)
+            if (velocityChange > 0.3f)
             {
                 if (PrefImpactEnabled.Value && _lastVelocity.sqrMagnitude > 0.01f)
                 {
                     float dot = Vector3.Dot(accel.normalized, _lastVelocity.normalized);
                     // Impact: velocity changes by more than the threshold against the previous
                     // direction of travel.
-                    if (dot < -0.05f && speed > impactThreshold)
+                    if (dot < -0.05f && velocityChange > impactThreshold)
                     {
                         ExecuteRagdoll(rig);
-                        TryApplyImpactDamage(rig, speed);
+                        TryApplyImpactDamage(rig, velocityChange);
                         return;
                     }
                 }
@@ -1409,10 +1408,10 @@ namespace UltimateRagdoll
                 {
                     float dotLaunch = Vector3.Dot(accel.normalized, rawVel.normalized);
                     // Launch: velocity grows sharply along the current travel direction or upward.
-                    if ((dotLaunch > 0.4f || accel.y > 0.4f) && speed > launchThreshold)
+                    if ((dotLaunch > 0.4f || accel.y > 0.4f) && velocityChange > launchThreshold)
                     {
                         ExecuteRagdoll(rig);
-                        TryApplyImpactDamage(rig, speed);
+                        TryApplyImpactDamage(rig, velocityChange);
                         return;
                     }
                 }
